@@ -236,7 +236,7 @@ namespace FF2WaveService
         private Service1.DBSettings GetDBSettings()
         {
             Service1.DBSettings ffInformation = new Service1.DBSettings();
-            string filePath = "C:\\ProgramData\\CALTAVIA\\NumberOk3\\NumberOk.ini";
+            string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CALTAVIA", "NumberOk3", "NumberOk.ini");
             if (!File.Exists(filePath))
             {
                 this.logwriter("NumberOK configuration file not found (" + filePath + ")");

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    // FF2WaveService.exe run by mono-service against Firebird and the Wave stand-in that stubs/setup.sh starts.
+    public class ServiceTests
+    {
+        private const string WaveLog = "/tmp/wave_stub.log";
+
+        private class Service : IDisposable
+        {
+            private readonly string lockFile = Path.GetTempFileName();
+            private readonly Process process;
+            public readonly BlockingCollection<string> Log = new BlockingCollection<string>();
+            public readonly string DatabaseTest;
+
+            public Service()
+            {
+                File.Delete(this.lockFile);
+                this.process = new Process { StartInfo = new ProcessStartInfo("mono-service", "--debug -l:" + this.lockFile + " FF2WaveService.exe") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory } };
+                this.process.OutputDataReceived += (sender, line) => { if (line.Data != null) this.Log.Add(line.Data); };
+                this.process.Start();
+                this.process.BeginOutputReadLine();
+                this.DatabaseTest = this.WaitForLog("Connection to database");
+            }
+
+            public string WaitForLog(string text)
+            {
+                string line;
+                while (this.Log.TryTake(out line, 20000))
+                {
+                    if (line.Contains(text))
+                        return line;
+                }
+                throw new Exception("The service did not log: " + text);
+            }
+
+            public void Stop()
+            {
+                Process.Start("kill", File.ReadAllText(this.lockFile).Trim()).WaitForExit();
+                this.process.WaitForExit(20000);
+            }
+
+            public void Dispose()
+            {
+                if (!this.process.HasExited)
+                    this.process.Kill();
+            }
+        }
+
+        // Posts a plate to the service and returns where the Wave stand-in's log stood before it.
+        private static long PostPlate(string plate, string channel)
+        {
+            long waveLogStart = new FileInfo(WaveLog).Length;
+            HttpServerTests.Post(51234, "{\"plateText\":\"" + plate + "\",\"datetime\":\"20261218T101010\",\"sensorProviderID\":\"localhost:admin:secret1\",\"channel\":\"" + channel + "\"}");
+            return waveLogStart;
+        }
+
+        private static string WaveLogFrom(long start)
+        {
+            using (FileStream stream = new FileStream(WaveLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(start, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        private static string WaitForWave(long start, string text)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                string lines = WaveLogFrom(start);
+                if (lines.Contains(text))
+                    return lines;
+                Thread.Sleep(200);
+            }
+            throw new Exception("The Wave stand-in did not get: " + text);
+        }
+
+        [Fact]
+        public void StartListensAndFindsTheDatabaseAndStopEndsListening()
+        {
+            using (Service service = new Service())
+            {
+                Assert.Contains("Connection to database works", service.DatabaseTest);
+                Assert.Equal(HttpStatusCode.BadRequest, HttpServerTests.Post(51234, "no plate"));
+                service.Stop();
+                service.WaitForLog("Shutting down incoming connection");
+                Assert.Throws<SocketException>(() => new TcpClient("localhost", 51234));
+            }
+        }
+
+        // Camera ids of the logicalIds in stubs/cameras.json; 20261218T101010 less the bookmark's 10 s.
+        private const string Gate2 = "\"cameraId\": \"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\"";
+        private const string PlateStart = "\"startTime\": \"1797588600000\", \"duration\": \"10000\"";
+
+        [Fact]
+        public void BlacklistedPlateGetsAnEventAndATaggedBookmarkOnItsChannel()
+        {
+            using (Service service = new Service())
+            {
+                string wave = WaitForWave(PostPlate("AB123CD", "2"), "bookmark");
+                Assert.Contains("event {\"source\": \"Blacklisted car AB123CD\", \"caption\": \"Blacklist\", \"description\": \"AB123CD\", \"metadata\": \"{\\\"cameraRefs\\\":[\\\"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\\\"]}\"}", wave);
+                Assert.Contains(Gate2 + ", \"name\": \"AB123CD\", \"description\": \"AB123CD\", " + PlateStart + ", \"tag\": \"AB123CD is on blacklist\"}", wave);
+            }
+        }
+
+        [Fact]
+        public void PlateInAnotherGroupGetsABookmarkAndNoEvent()
+        {
+            using (Service service = new Service())
+            {
+                string wave = WaitForWave(PostPlate("EF456GH", "2"), "bookmark");
+                Assert.Contains(Gate2 + ", \"name\": \"EF456GH\", \"description\": \"EF456GH\", " + PlateStart + ", \"tag\": \"EF456GH\"}", wave);
+                Assert.DoesNotContain("event", wave);
+            }
+        }
+
+        [Fact]
+        public void ChannelOfNoCameraStoresNoBookmarkAndIsLogged()
+        {
+            using (Service service = new Service())
+            {
+                long waveLogStart = PostPlate("EF456GH", "9");
+                service.WaitForLog("Problem to create bookmark in Wave");
+                Assert.Equal(string.Empty, WaveLogFrom(waveLogStart));
+            }
+        }
+    }
+}
