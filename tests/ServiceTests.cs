@@ -10,9 +10,11 @@ using Xunit;
 namespace Tests
 {
     // FF2WaveService.exe run by mono-service against Firebird and the Wave stand-in that stubs/setup.sh starts.
+    // Tests that read the stand-in's log share one collection, so they run one at a time.
+    [Collection("Wave stand-in")]
     public class ServiceTests
     {
-        private const string WaveLog = "/tmp/wave_stub.log";
+        public const string WaveLog = "/tmp/wave_stub.log";
 
         private class Service : IDisposable
         {
@@ -72,7 +74,7 @@ namespace Tests
             }
         }
 
-        private static string WaitForWave(long start, string text)
+        public static string WaitForWave(long start, string text)
         {
             for (int i = 0; i < 100; i++)
             {
