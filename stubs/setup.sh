@@ -27,10 +27,13 @@ mkdir -p /usr/share/CALTAVIA/NumberOk3
 printf 'Database.FB_Path %s\nDatabase.FB_User SYSDBA\nDatabase.FB_Password %s\n' $database "$ISC_PASSWORD" > /usr/share/CALTAVIA/NumberOk3/NumberOk.ini
 
 # Wave: a certificate for localhost that Mono trusts, then the stand-in itself.
+# cert-sync makes Mono's store the list it is given, so it gets the system's list too;
+# it names a certificate by its subject, so each one made here has a subject of its own.
 if [ ! -f wave.pem ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout wave.key -out wave.pem 2>/dev/null
-    cert-sync wave.pem >/dev/null
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=Wave stand-in $(date +%s%N)/CN=localhost" -addext subjectAltName=DNS:localhost -keyout wave.key -out wave.pem 2>/dev/null
 fi
+cat /etc/ssl/certs/ca-certificates.crt wave.pem > /tmp/wave_trust.pem
+cert-sync --quiet /tmp/wave_trust.pem
 pkill -f wave_stub.py || true
 nohup python3 wave_stub.py wave.pem wave.key > /tmp/wave_stub.log 2>&1 &
 for i in $(seq 50); do
