@@ -99,7 +99,7 @@ namespace Tests
             }
         }
 
-        // Camera ids of the logicalIds in stubs/cameras.json; 20261218T101010 less the bookmark's 10 s.
+        // The id of the camera with logicalId 2 in stubs/cameras.json; 20261218T101010 less the bookmark's 10 s.
         private const string Gate2 = "\"cameraId\": \"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\"";
         private const string PlateStart = "\"startTime\": \"1797588600000\", \"duration\": \"10000\"";
 
