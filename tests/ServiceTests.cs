@@ -23,14 +23,28 @@ namespace Tests
             public readonly BlockingCollection<string> Log = new BlockingCollection<string>();
             public readonly string DatabaseTest;
 
-            public Service()
+            // asNobody: run by the user nobody, who may read NumberOk.ini (root's, 644) but not write it.
+            public Service(bool asNobody = false)
             {
                 File.Delete(this.lockFile);
-                this.process = new Process { StartInfo = new ProcessStartInfo("mono-service", "--debug -l:" + this.lockFile + " FF2WaveService.exe") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory } };
+                string arguments = "--debug -l:" + this.lockFile + " FF2WaveService.exe";
+                ProcessStartInfo start = asNobody ? new ProcessStartInfo("setpriv", "--reuid=nobody --regid=nogroup --clear-groups mono-service " + arguments) : new ProcessStartInfo("mono-service", arguments);
+                start.UseShellExecute = false;
+                start.RedirectStandardOutput = true;
+                start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                this.process = new Process { StartInfo = start };
                 this.process.OutputDataReceived += (sender, line) => { if (line.Data != null) this.Log.Add(line.Data); };
                 this.process.Start();
                 this.process.BeginOutputReadLine();
-                this.DatabaseTest = this.WaitForLog("Connection to database");
+                try
+                {
+                    this.DatabaseTest = this.WaitForLog("Connection to database");
+                }
+                catch
+                {
+                    this.Dispose();
+                    throw;
+                }
             }
 
             public string WaitForLog(string text)
@@ -58,10 +72,10 @@ namespace Tests
         }
 
         // Posts a plate to the service and returns where the Wave stand-in's log stood before it.
-        private static long PostPlate(string plate, string channel)
+        private static long PostPlate(string plate, string channel, string sensorProviderID = "localhost:admin:secret1")
         {
             long waveLogStart = new FileInfo(WaveLog).Length;
-            HttpServerTests.Post(51234, "{\"plateText\":\"" + plate + "\",\"datetime\":\"20261218T101010\",\"sensorProviderID\":\"localhost:admin:secret1\",\"channel\":\"" + channel + "\"}");
+            HttpServerTests.Post(51234, "{\"plateText\":\"" + plate + "\",\"datetime\":\"20261218T101010\",\"sensorProviderID\":\"" + sensorProviderID + "\",\"channel\":\"" + channel + "\"}");
             return waveLogStart;
         }
 
@@ -99,6 +113,15 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void StartByAUserWhoMayOnlyReadTheSettingsFindsTheDatabase()
+        {
+            using (Service service = new Service(true))
+            {
+                Assert.Contains("Connection to database works", service.DatabaseTest);
+            }
+        }
+
         // The id of the camera with logicalId 2 in stubs/cameras.json; 20261218T101010 less the bookmark's 10 s.
         private const string Gate2 = "\"cameraId\": \"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\"";
         private const string PlateStart = "\"startTime\": \"1797588600000\", \"duration\": \"10000\"";
@@ -122,6 +145,17 @@ namespace Tests
                 string wave = WaitForWave(PostPlate("EF456GH", "2"), "bookmark");
                 Assert.Contains(Gate2 + ", \"name\": \"EF456GH\", \"description\": \"EF456GH\", " + PlateStart + ", \"tag\": \"EF456GH\"}", wave);
                 Assert.DoesNotContain("event", wave);
+            }
+        }
+
+        [Fact]
+        public void ProviderIdWithoutUserKeepsTheWaveServerAlreadyConnected()
+        {
+            using (Service service = new Service())
+            {
+                WaitForWave(PostPlate("EF456GH", "2"), "bookmark");
+                string wave = WaitForWave(PostPlate("AB123CD", "2", "localhost"), "bookmark");
+                Assert.Contains(Gate2 + ", \"name\": \"AB123CD\", \"description\": \"AB123CD\", " + PlateStart + ", \"tag\": \"AB123CD is on blacklist\"}", wave);
             }
         }
 

@@ -32,11 +32,11 @@ namespace Tests
         }
 
         [Fact]
-        public void SetRuleSendsItsFlagAsTheRulesDisabledFlag()
+        public void SetRuleActiveSendsTheRuleAsNotDisabled()
         {
             long waveLogStart = new FileInfo(ServiceTests.WaveLog).Length;
             Assert.True(Connect().SetRule(true).Result);
-            Assert.Contains("rule {\"id\": \"{4b7ad699-bd19-4ef0-8e64-220d07b20bf3}\", \"disabled\": true}", ServiceTests.WaitForWave(waveLogStart, "rule"));
+            Assert.Contains("rule {\"id\": \"{4b7ad699-bd19-4ef0-8e64-220d07b20bf3}\", \"disabled\": false}", ServiceTests.WaitForWave(waveLogStart, "rule"));
         }
     }
 }

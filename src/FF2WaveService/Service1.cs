@@ -116,9 +116,9 @@ namespace FF2WaveService
         private void ConnectToWave(string connectionDetails)
         {
             string[] split = connectionDetails.Split(new char[] { ':' });
-            this.logwriter("Connecting to Wave server at: " + split[0] + " with user: " + split[1]);
+            this.logwriter("Connecting to Wave server at: " + split[0] + " with user: " + (split.Length > 1 ? split[1] : string.Empty));
             if ((split.Length == 3) && (!this.waveHandler.isPasswordSame(split[2])))
-                this.waveHandler.InitializeHandler(split[0], split[1], split[2].Substring(0, split[2].Length - 1));
+                this.waveHandler.InitializeHandler(split[0], split[1], split[2]);
         }
 
         private void WaveHandler_WaveMessage(string logMessage)
@@ -242,7 +242,7 @@ namespace FF2WaveService
                 this.logwriter("NumberOK configuration file not found (" + filePath + ")");
                 return ffInformation;
             }
-            using (Stream stream = File.Open(filePath, FileMode.Open))
+            using (Stream stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (StreamReader streamReader = new StreamReader(stream))
                 {

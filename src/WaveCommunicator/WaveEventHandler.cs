@@ -82,7 +82,7 @@ cert, chain, sslerror) =>
 
             try
             {
-                var ruleSettings = new { id = "{4b7ad699-bd19-4ef0-8e64-220d07b20bf3}", disabled = active };
+                var ruleSettings = new { id = "{4b7ad699-bd19-4ef0-8e64-220d07b20bf3}", disabled = !active };
                 JavaScriptSerializer ser = new JavaScriptSerializer();
 
                 var content = new StringContent(ser.Serialize(ruleSettings), Encoding.UTF8, "application/json");
