@@ -122,9 +122,11 @@ namespace Tests
             }
         }
 
-        // The id of the camera with logicalId 2 in stubs/cameras.json; 20261218T101010 less the bookmark's 10 s.
-        private const string Gate2 = "\"cameraId\": \"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\"";
-        private const string PlateStart = "\"startTime\": \"1797588600000\", \"duration\": \"10000\"";
+        // A plate's bookmark on the camera with logicalId 2 in stubs/cameras.json, from 20261218T101010 less the bookmark's 10 s.
+        private static string Gate2Bookmark(string plate, string tag)
+        {
+            return "\"cameraId\": \"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\", \"name\": \"" + plate + "\", \"description\": \"" + plate + "\", \"startTime\": \"1797588600000\", \"duration\": \"10000\", \"tag\": \"" + tag + "\"}";
+        }
 
         [Fact]
         public void BlacklistedPlateGetsAnEventAndATaggedBookmarkOnItsChannel()
@@ -133,7 +135,7 @@ namespace Tests
             {
                 string wave = WaitForWave(PostPlate("AB123CD", "2"), "bookmark");
                 Assert.Contains("event {\"source\": \"Blacklisted car AB123CD\", \"caption\": \"Blacklist\", \"description\": \"AB123CD\", \"metadata\": \"{\\\"cameraRefs\\\":[\\\"{b7d2f0a4-5c6e-4e8f-8a1b-2c3d4e5f6a72}\\\"]}\"}", wave);
-                Assert.Contains(Gate2 + ", \"name\": \"AB123CD\", \"description\": \"AB123CD\", " + PlateStart + ", \"tag\": \"AB123CD is on blacklist\"}", wave);
+                Assert.Contains(Gate2Bookmark("AB123CD", "AB123CD is on blacklist"), wave);
             }
         }
 
@@ -143,7 +145,7 @@ namespace Tests
             using (Service service = new Service())
             {
                 string wave = WaitForWave(PostPlate("EF456GH", "2"), "bookmark");
-                Assert.Contains(Gate2 + ", \"name\": \"EF456GH\", \"description\": \"EF456GH\", " + PlateStart + ", \"tag\": \"EF456GH\"}", wave);
+                Assert.Contains(Gate2Bookmark("EF456GH", "EF456GH"), wave);
                 Assert.DoesNotContain("event", wave);
             }
         }
@@ -155,7 +157,7 @@ namespace Tests
             {
                 WaitForWave(PostPlate("EF456GH", "2"), "bookmark");
                 string wave = WaitForWave(PostPlate("AB123CD", "2", "localhost"), "bookmark");
-                Assert.Contains(Gate2 + ", \"name\": \"AB123CD\", \"description\": \"AB123CD\", " + PlateStart + ", \"tag\": \"AB123CD is on blacklist\"}", wave);
+                Assert.Contains(Gate2Bookmark("AB123CD", "AB123CD is on blacklist"), wave);
             }
         }
 
