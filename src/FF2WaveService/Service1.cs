@@ -41,8 +41,7 @@ namespace FF2WaveService
             this.logwriter(DateTime.Now.ToString() + " Starting up...");
 
             // Get NumberOK3 settings
-            DBSettings ffInformation = new DBSettings();
-            ffInformation = this.GetDBSettings();
+            DBSettings ffInformation = this.GetDBSettings();
             this.logwriter(DateTime.Now.ToString() + " Using NumberOK database: " + ffInformation.path);
             this.logwriter(DateTime.Now.ToString() + " Testing Database connection...");
             if (this.TestDBConnection() == true)
@@ -68,10 +67,9 @@ namespace FF2WaveService
 
         private async void ExecuteActions(object eventargs)
         {
-            if (eventargs.GetType().Name.ToString() == "ANPRData")
+            if (eventargs.GetType().Name == "ANPRData")
             {
-                HttpConnection.ANPRData anprdata = new HttpConnection.ANPRData();
-                anprdata = (HttpConnection.ANPRData)eventargs;
+                HttpConnection.ANPRData anprdata = (HttpConnection.ANPRData)eventargs;
                 this.logwriter(DateTime.Now.ToString() + " Incoming car with plate: " + anprdata.plateText + " time: " + anprdata.datetime);
 
                 // Convert time:
@@ -128,8 +126,7 @@ namespace FF2WaveService
 
         private string groupnumber()
         {
-            Service1.DBSettings ffInformation = new Service1.DBSettings();
-            ffInformation = this.GetDBSettings();
+            Service1.DBSettings ffInformation = this.GetDBSettings();
             if (ffInformation.path == string.Empty)
                 return string.Empty;
             if (ffInformation.password == string.Empty)
@@ -168,8 +165,7 @@ namespace FF2WaveService
 
         private string isCarBlacklisted(string plate, string groupNumber)
         {
-            Service1.DBSettings ffInformation = new Service1.DBSettings();
-            ffInformation = this.GetDBSettings();
+            Service1.DBSettings ffInformation = this.GetDBSettings();
             if (ffInformation.path == string.Empty)
                 return string.Empty;
             if (ffInformation.password == string.Empty)
@@ -211,8 +207,7 @@ namespace FF2WaveService
 
         private bool TestDBConnection()
         {
-            Service1.DBSettings ffInformation = new Service1.DBSettings();
-            ffInformation = this.GetDBSettings();
+            Service1.DBSettings ffInformation = this.GetDBSettings();
             if (ffInformation.path == string.Empty)
                 return false;
             if (ffInformation.password == string.Empty)
