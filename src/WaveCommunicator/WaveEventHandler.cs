@@ -88,11 +88,11 @@ cert, chain, sslerror) =>
                 var content = new StringContent(ser.Serialize(ruleSettings), Encoding.UTF8, "application/json");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-                using (var request = await client.PostAsync(saveEventRule, content))
+                using (var httpresponse = await client.PostAsync(saveEventRule, content))
                 {
-                    if (request.IsSuccessStatusCode)
+                    if (httpresponse.IsSuccessStatusCode)
                     {
-                        var response = await request.Content.ReadAsStringAsync();
+                        var responsecontent = await httpresponse.Content.ReadAsStringAsync();
                         return true;
                     }
                     else
