@@ -82,12 +82,12 @@ namespace FF2WaveService
                 ConnectToWave(anprdata.sensorProviderID);
 
                 // Convert camera number to Wave cameraRef:
-                string cameraMac = string.Empty;
+                string cameraId = string.Empty;
                 this.deviceList = Task.Run(() => { return this.waveHandler.GetDevicesAsync(); }).Result;
                 foreach (WaveCommunicator.WaveDevices device in this.deviceList)
                 {
                     if (device.logicalId == anprdata.channel)
-                        cameraMac = device.id;
+                        cameraId = device.id;
                 }
 
                 string groupNumber = groupnumber();
@@ -95,13 +95,13 @@ namespace FF2WaveService
                 if (isCarListed != String.Empty)
                 {
                     isCarListed = " is on blacklist";
-                    await this.waveHandler.CreateEventAsync("Blacklisted car " + anprdata.plateText, "Blacklist", anprdata.plateText, "{\"cameraRefs\":[\"" + cameraMac + "\"]}");
+                    await this.waveHandler.CreateEventAsync("Blacklisted car " + anprdata.plateText, "Blacklist", anprdata.plateText, "{\"cameraRefs\":[\"" + cameraId + "\"]}");
                 }
 
-                this.logwriter("Creating bookmark on camera: " + cameraMac + " plate: " + anprdata.plateText + " date: " + anprdata.datetime);
+                this.logwriter("Creating bookmark on camera: " + cameraId + " plate: " + anprdata.plateText + " date: " + anprdata.datetime);
                 // Create bookmark on camera:
-                long platetime = this.Date2Unix(dt) - 10000;
-                await this.waveHandler.CreateBookmarkAsync(anprdata.plateText, anprdata.plateText + isCarListed, anprdata.plateText, cameraMac, platetime, 10000);
+                long bookmarkStart = this.Date2Unix(dt) - 10000;
+                await this.waveHandler.CreateBookmarkAsync(anprdata.plateText, anprdata.plateText + isCarListed, anprdata.plateText, cameraId, bookmarkStart, 10000);
             }
         }
 
