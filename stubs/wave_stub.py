@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the Wave video server: HTTPS on localhost:7001, no sign-in.
 
-Answers only the calls that WaveCommunicator.WaveEventHandler makes, keeps what
-it is sent in memory and prints a line for each bookmark, event and rule it stores.
+Answers only the calls that WaveCommunicator.WaveEventHandler makes and prints a
+line for each bookmark, event and rule it takes.
 Usage: wave_stub.py CERT.pem KEY.pem"""
 import json, os, ssl, sys
 from http.server import HTTPServer, BaseHTTPRequestHandler
@@ -10,7 +10,6 @@ from urllib.parse import urlsplit, parse_qs
 
 with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "cameras.json")) as f:
     cameras = json.load(f)
-bookmarks, events, rules = [], [], {}
 
 
 class Wave(BaseHTTPRequestHandler):
@@ -33,11 +32,9 @@ class Wave(BaseHTTPRequestHandler):
             if query.get("cameraId") not in [c["id"] for c in cameras]:
                 self.answer({"error": "2", "errorString": "No camera " + query.get("cameraId", "")})
                 return
-            bookmarks.append(query)
             print("bookmark", json.dumps(query), flush=True)
             self.answer({"error": "0"})
         elif url.path == "/api/createEvent":
-            events.append(query)
             print("event", json.dumps(query), flush=True)
             self.answer({"error": "0"})
         else:
@@ -48,7 +45,6 @@ class Wave(BaseHTTPRequestHandler):
             self.send_error(404)
             return
         rule = json.loads(self.rfile.read(int(self.headers["Content-Length"])))
-        rules[rule["id"]] = rule["disabled"]
         print("rule", json.dumps(rule), flush=True)
         self.answer({})
 
